@@ -1,0 +1,77 @@
+// ReSharper disable UnusedMember.Global
+// ReSharper disable UnusedParameter.Local
+
+using System;
+using System.Windows.Forms;
+using System.Linq;
+using System.Data;
+using System.IO;
+using System.Timers;
+using Lens_Driver_Firmware_Flash_Utility.Logic;
+
+namespace Lens_Driver_Firmware_Flash_Utility
+{
+    namespace Logic
+    {
+        public static class Flip
+        {
+            public static void RegisterFlip()
+            {
+                try
+                {
+                    // Every key is opened writable, so this needs write access to HKLM. A missing
+                    // key makes OpenSubKey return null, and the next call then throws.
+                    var RegReadKey = Microsoft.Win32.Registry.LocalMachine
+                        .OpenSubKey(@"Software", true)
+                        .OpenSubKey(@"Microsoft", true)
+                        .OpenSubKey(@"Windows", true)
+                        .OpenSubKey(@"CurrentVersion", true)
+                        .OpenSubKey(@"App Paths", true);
+                    var subKeys = RegReadKey.GetSubKeyNames();
+                    if (!subKeys.Contains("flip.exe"))
+                    {
+                        RegReadKey.CreateSubKey("flip.exe");
+                    }
+
+                    // The key returned by CreateSubKey is discarded, so the entry is reopened here
+                    // with write access.
+                    RegReadKey = RegReadKey.OpenSubKey("flip.exe", true);
+                    var pathValues = RegReadKey.GetValueNames();
+                    if (pathValues.Contains("Path"))
+                    {
+                        var str = (RegReadKey.GetValue("Path")).ToString();
+                        // A Path that is already stored is kept only while its folder still
+                        // exists.
+                        if (!Directory.Exists(str))
+                        {
+                            RegReadKey.SetValue("Path", Application.StartupPath + @"\Resources\Flip");
+                        }
+                    }
+                    else
+                    {
+                        RegReadKey.SetValue("Path", Application.StartupPath + @"\Resources\Flip");
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // Any failure is only shown to the user, and the registration is left
+                    // unfinished.
+                    MessageBox.Show(ex.Message);
+                }
+            }
+        }
+
+        public class LensDriverMessageEventArgs : EventArgs
+        {
+            public readonly LensDriver.EventType MessageType;
+
+            public readonly string Message;
+
+            public LensDriverMessageEventArgs(LensDriver.EventType newMessageType, string message = "")
+            {
+                MessageType = newMessageType;
+                Message = message;
+            }
+        }
+    }
+}
