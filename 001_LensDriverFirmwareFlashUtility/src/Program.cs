@@ -73,5 +73,39 @@ namespace Lens_Driver_Firmware_Flash_Utility
                 Message = message;
             }
         }
+
+        public delegate void LensDriverMessageEventHandler(object sender, LensDriverMessageEventArgs e);
+    }
+
+    static class Program
+    {
+        /// <summary>
+        /// Connects to the lens driver board, prints its identity and either closes the port or,
+        /// with --dfu, resets the board into boot mode for flashing.
+        /// </summary>
+        [STAThread]
+        static void Main(string[] args)
+        {
+            Flip.RegisterFlip();
+
+            var lensDriver = new LensDriver("Lens Driver");
+            lensDriver.Message += (sender, e) => Console.WriteLine(e.MessageType + " " + e.Message);
+            lensDriver.Initalize(LensDriver.OperationModes.Current, args.Contains("--compatibility"));
+
+            if (lensDriver.firmwareManager.IsFirmawareVersionAndTypeSupported())
+            {
+                Console.WriteLine("Driver serial number: " + lensDriver.LensDriverSerialNumber);
+                Console.WriteLine("Firmware: " + lensDriver.firmwareManager.GetFirmwareDescription());
+                if (args.Contains("--dfu"))
+                {
+                    lensDriver.EnableDFUMode();
+                    lensDriver.LowLevelDeinitialize();
+                }
+                else
+                {
+                    lensDriver.Deinitialize();
+                }
+            }
+        }
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Lens_Driver_Firmware_Flash_Utility.Dto;
-using LensDriver;
+using static Lens_Driver_Firmware_Flash_Utility.Logic.LensDriver;
 
 
 namespace Lens_Driver_Firmware_Flash_Utility.Logic
@@ -630,7 +630,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
         /// </summary>
         public short ConvertTemperatureToBinary(double temperature)
         {
-            return ((short)(((uint)(temperature * 16)) & 8191));
+            return ((short)(((uint)(int)(temperature * 16)) & 8191));
         }
 
         /// <summary>

@@ -70,7 +70,8 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 		{
 			LegacyDriftCompensation,
 			SingleStageDriftCompensation,
-			DoubleStageDriftCompensation
+			DoubleStageDriftCompensation,
+			DioptersTable
 		};
 
 		public enum Services
