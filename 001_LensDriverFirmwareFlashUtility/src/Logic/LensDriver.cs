@@ -273,6 +273,8 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 
 					SendGetFirmwarePartNumberCommand();
 
+					SendSetOperationModeCommand(modeChannelA);
+
                     if (Message != null) Message(this, new LensDriverMessageEventArgs(EventType.Initialization, ""));
 
 					return true;
