@@ -41,13 +41,15 @@ namespace Lens_Driver_Firmware_Flash_Utility.Tests
         }
 
         /// <summary>
-        /// Waits until the board has printed a line that starts with the text.
+        /// Waits, running the WinForms message loop, until the board has printed a line that
+        /// starts with the text.
         /// </summary>
         public bool Received(string start)
         {
             for (var waited = 0; waited < 3000; waited += 20)
             {
                 if (Lines.Any(line => line.StartsWith(start))) return true;
+                System.Windows.Forms.Application.DoEvents();
                 Thread.Sleep(20);
             }
             return false;

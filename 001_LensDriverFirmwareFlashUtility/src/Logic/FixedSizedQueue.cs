@@ -21,5 +21,10 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
             T dropped;
             while (_queue.Count > _limit && _queue.TryDequeue(out dropped)) { }
         }
+
+        public bool TryDequeue(out T item)
+        {
+            return _queue.TryDequeue(out item);
+        }
     }
 }

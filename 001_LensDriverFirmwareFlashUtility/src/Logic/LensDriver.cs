@@ -170,6 +170,10 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 			_sensorControlEnabled = false;
 
 			CRC16IBMCalculator = new CRC16IBM();
+
+			_jobTimer.Interval = 10;
+			_jobTimer.Tick += JobTimer_Tick;
+			_comport.DataReceived += ReceivedData;
 		}
 
 		public void SetLensDriverDeviceManagerFriendlyName(string nlensDriverHardwareID)
@@ -324,9 +328,11 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 		{
 			if (_comport.IsOpen)
 			{
-				// SetZeroCurrent enqueues its command rather than sending it.
+				// SetZeroCurrent and SetZeroSignal enqueue their commands; StopJobQueue(true)
+				// writes them before the port closes.
 				SetZeroCurrent();
 				SetZeroSignal();
+				StopJobQueue(true);
 				LowLevelDeinitialize();
 			}
 		}
@@ -989,12 +995,47 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 
 		private void StopJobQueue(bool emptyQueue = false)
 		{
-			
+			_jobTimer.Stop();
+			byte[] job;
+			while (emptyQueue && _jobQueue.TryDequeue(out job))
+			{
+				Send(job);
+			}
 		}
 
 		private void StartJobQueue()
 		{
-			
+			_jobTimer.Start();
+		}
+
+		/// <summary>
+		/// Writes the next queued command, then reads temperature, analog input and actual
+		/// position each when its interval has passed.
+		/// </summary>
+		private void JobTimer_Tick(object sender, EventArgs e)
+		{
+			byte[] job;
+			if (_jobQueue.TryDequeue(out job))
+			{
+				Send(job);
+			}
+
+			long now = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+			if (now - _lastTemperatureUpdate >= _temperatureReadInterval)
+			{
+				_lastTemperatureUpdate = now;
+				SendGetTemperatureCommand();
+			}
+			if (now - _lastAnalogReadUpdate >= _analogInputReadInterval)
+			{
+				_lastAnalogReadUpdate = now;
+				SendGetAnalogInputCommand();
+			}
+			if (now - _lastLensPositionReadUpdate >= _lensPositionReadInterval)
+			{
+				_lastLensPositionReadUpdate = now;
+				SendGetActualLensPositionCommand();
+			}
 		}
 
 		// ***** LOW LEVEL COMMUNICATION ***** //
