@@ -206,15 +206,16 @@ namespace TalbeLor
         }
 
         /// <summary>
-        /// Only stores the value; nothing is repainted here. DrawColors pushes _backgroundColor to
-        /// the child text boxes, so assigning BackColor from outside takes effect on the next state
-        /// change.
+        /// Stores the value and gives it to the control itself, so the frame around the text takes
+        /// it. DrawColors pushes _backgroundColor to the child text boxes, so assigning BackColor
+        /// from outside reaches them on the next state change.
         /// </summary>
         public override Color BackColor
         {
             set
             {
                 this._backgroundColor = value;
+                base.BackColor = value;
             }
             get
             {
