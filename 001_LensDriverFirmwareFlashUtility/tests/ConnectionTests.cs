@@ -30,6 +30,8 @@ namespace Lens_Driver_Firmware_Flash_Utility.Tests
                     board.Lines.Take(7).Select(line => line.Split(' ')[0]));
                 Assert.All(board.Lines, line => Assert.EndsWith("crc ok", line));
             }
+            using (new StandInBoard("--type A --version 1.9.1669.0 --part-number 133899 --branch 1"))
+                Assert.Contains("Firmware: 1.9.1669 (133899-01-A)", StandInBoard.RunProgram());
         }
 
         [Fact]
