@@ -81,7 +81,8 @@ namespace Lens_Driver_Firmware_Flash_Utility
     {
         /// <summary>
         /// Connects to the lens driver board, prints its identity and either closes the port or,
-        /// with --dfu, resets the board into boot mode for flashing.
+        /// with --dfu, resets the board into boot mode for flashing. Unsupported firmware only
+        /// closes the port.
         /// </summary>
         [STAThread]
         static void Main(string[] args)
@@ -105,6 +106,10 @@ namespace Lens_Driver_Firmware_Flash_Utility
                 {
                     lensDriver.Deinitialize();
                 }
+            }
+            else
+            {
+                lensDriver.LowLevelDeinitialize();
             }
         }
     }
