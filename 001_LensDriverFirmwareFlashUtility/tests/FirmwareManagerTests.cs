@@ -165,6 +165,18 @@ namespace Lens_Driver_Firmware_Flash_Utility.Tests
         }
 
         [Fact]
+        public void FindCommandTypeNamesEachReplyAndNoneForAnUnknownOne()
+        {
+            System.Func<string, CommandTypes> find = reply =>
+                CommandTypes.FindCommandType(new System.Collections.Generic.List<byte>(System.Text.Encoding.ASCII.GetBytes(reply + "\r\n")));
+            Assert.Same(CommandTypes.SetCurrentMode, find("MDA\x10\x20"));
+            Assert.Same(CommandTypes.GetCurrent, find("A\x01\x02\x10\x20"));
+            Assert.Same(CommandTypes.GetFocalPower, find("PD\x01\x02\x10\x20"));
+            Assert.Same(CommandTypes.ErrorCommand, find("E\x03\x10\x20"));
+            Assert.Null(find("zz"));
+        }
+
+        [Fact]
         public void Crc16IbmHasItsCheckValue()
         {
             Assert.Equal(0xBB3D, new CRC16IBM().ComputeChecksum(System.Text.Encoding.ASCII.GetBytes("123456789")));

@@ -765,8 +765,9 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
                 { //first try to find a norm protocol commad
                     var stringBuffer = Encoding.ASCII.GetString(receivedBytes.ToArray());
                     // The Substring length is capped at the buffer length, so a reply shorter than
-                    // an identifier is compared in full rather than throwing.
-                    var criterion = CommandTypeList.First(c => c.ResponseCommandIdentifier == (stringBuffer.Substring(0, Math.Min(stringBuffer.Length, c.ResponseCommandIdentifier.Length))));
+                    // an identifier is compared in full rather than throwing. A command with no
+                    // response identifier gets no reply, so it matches none.
+                    var criterion = CommandTypeList.First(c => c.ResponseCommandIdentifier != "" && c.ResponseCommandIdentifier == (stringBuffer.Substring(0, Math.Min(stringBuffer.Length, c.ResponseCommandIdentifier.Length))));
 
                     return criterion;
                 }

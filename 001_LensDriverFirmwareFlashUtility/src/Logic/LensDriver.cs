@@ -1590,6 +1590,9 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 						{
 							MessageBox.Show("Couldn't Convert byte [] in readSerialPort()\n" + exc.Message);
 						}
+						// Each reply is parsed as the command its identifier names.
+						List<byte> reply = newReceivedCommand.ToList();
+						ProcessCommand(reply, FirmwareManager.CommandTypes.FindCommandType(reply), true);
 
 						newReceivedByteList.Clear();
 					}
