@@ -1590,7 +1590,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 						{
 							MessageBox.Show("Couldn't Convert byte [] in readSerialPort()\n" + exc.Message);
 						}
-						// Each reply is parsed as the command its identifier names.
+						// Each reply goes to ProcessCommand with the command its identifier names, or null.
 						List<byte> reply = newReceivedCommand.ToList();
 						ProcessCommand(reply, FirmwareManager.CommandTypes.FindCommandType(reply), true);
 
