@@ -101,9 +101,10 @@ namespace Lens_Driver_Firmware_Flash_Utility.Tests
         }
 
         [Fact]
-        public void AnUpgradeIsSuggestedOnlyWhenANewerDefinitionExists()
+        public void AnUpgradeIsSuggestedOnlyWhenANewerDefinitionOfTheSameTypeExists()
         {
             Assert.True(Manager(FirmwareTypeDescriptors.A, 1, 7, 0).SuggestFirmwareUpgrade());
+            Assert.False(Manager(FirmwareTypeDescriptors.B, 1, 0, 0).SuggestFirmwareUpgrade());
             Assert.False(Manager(FirmwareTypeDescriptors.F, 1, 9, 0, "AN").SuggestFirmwareUpgrade());
             Assert.False(Manager(FirmwareTypeDescriptors.B, 1, 5, 0).SuggestFirmwareUpgrade());
         }
@@ -117,6 +118,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Tests
             built.ActiveFirmwarePartNumber = 140123;
             built.ActiveFirmwareBranch = "02";
             Assert.Equal("1.0.0 (140123-02-B)", built.GetFirmwareDescription());
+            Assert.Equal("1.5.0 (0--B)", Manager(FirmwareTypeDescriptors.B, 1, 5, 0).GetFirmwareDescription());
         }
 
         [Fact]

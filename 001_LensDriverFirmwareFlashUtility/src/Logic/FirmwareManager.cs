@@ -320,6 +320,8 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
             try
             {
                 firmwareTypeDescription = (FirmwareTypeDescriptors)firmwareTypeByte;
+                if (!Enum.IsDefined(typeof(FirmwareTypeDescriptors), firmwareTypeDescription))
+                    return FirmwareTypeDescriptors.X;
             }
             catch (Exception)
             {
@@ -335,7 +337,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
         /// </summary>
         public string GetFirmwareDescription()
         {
-            if(GetBestSuitedFirmwareDefinition().FirmwareTags.Contains(FirmwareTags.legacyVersionInformation))
+            if(GetBestSuitedFirmwareDefinition()?.FirmwareTags.Contains(FirmwareTags.legacyVersionInformation) == true)
             {
                 // return the legacy version info
                 return ActiveFirmwareVersion.GetPartialString() + " (133899-00-A)";
@@ -571,8 +573,8 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
         }
 
         /// <summary>
-        /// True when any compatible definition has a version newer than the one currently matched;
-        /// false when the running firmware matches no definition.
+        /// True when any compatible definition of the same type has a version newer than the one
+        /// currently matched; false when the running firmware matches no definition.
         /// </summary>
         public bool SuggestFirmwareUpgrade()
         {
@@ -580,7 +582,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
             if (suitedFirmwareType != null)
             {
                 //get list of all compatible firmwares that are newer
-                var compatibleFirmwareTypes = _compatibleFirmwareTypes.Where(iterator => iterator.FirmwareVersion.IsNewer(suitedFirmwareType.FirmwareVersion, false, false)).ToList();
+                var compatibleFirmwareTypes = _compatibleFirmwareTypes.Where(iterator => iterator.TypeDescriptor == suitedFirmwareType.TypeDescriptor && iterator.FirmwareVersion.IsNewer(suitedFirmwareType.FirmwareVersion, false, false)).ToList();
                 //if there are any: suggest upgrade
                 if (compatibleFirmwareTypes.Count() > 0)
                 {

@@ -1336,7 +1336,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 					firmwareManager.SetLensValueAvailableState(FirmwareManager.LensValues.Position, true); // tell firmware that there is a sensor connected
 				}
 				receivedBytes.RemoveRange(0, FirmwareManager.CommandTypes.GetActualPosition.ResponseLength);
-				debugMessage("Received actual lens position value", _comSpeedStopwatch.ElapsedTicks);
+				debugMessage("Received actual lens position value", _comSpeedStopwatch.Elapsed.Ticks);
 				if (Message != null) Message(this, new LensDriverMessageEventArgs(EventType.PositionUpdate, ""));
 			}
 			else if (receivedBytes.Count >= FirmwareManager.CommandTypes.GetLowerSoftwareLimit.ResponseLength &&
