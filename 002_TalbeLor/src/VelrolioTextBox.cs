@@ -54,7 +54,8 @@ namespace TalbeLor
         }
 
         /// <summary>
-        /// On disable, the disabled colours of the current scheme apply.
+        /// On disable, the disabled colours of the current scheme apply; on enable, its unfocused
+        /// colours.
         /// </summary>
         void VelrolioTextBox_EnabledChanged(object sender, EventArgs e)
         {
@@ -63,6 +64,11 @@ namespace TalbeLor
             {
                 this._backgroundColor = this._backgroundColorDisabled;
                 this._textColor = this._textColorDisabled;
+            }
+            else
+            {
+                this._backgroundColor = this._backgroundColorEnabledNotSelected;
+                this._textColor = this._textColorEnabledNotSelected;
             }
             this.DrawColors();
         }

@@ -82,6 +82,8 @@ namespace TalbeLor.Tests
 
             _box.Enabled = false;
             AssertColors(Color.White, Color.FromName(disabledText));
+            _box.Enabled = true;
+            AssertColors(Color.FromName(background), Color.FromName(text));
         }
 
         [Fact]
