@@ -581,7 +581,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
             var suitedFirmwareType = GetBestSuitedFirmwareDefinition();
             if (suitedFirmwareType != null)
             {
-                //get list of all compatible firmwares that are newer
+                //get list of all compatible firmwares of the same type that are newer
                 var compatibleFirmwareTypes = _compatibleFirmwareTypes.Where(iterator => iterator.TypeDescriptor == suitedFirmwareType.TypeDescriptor && iterator.FirmwareVersion.IsNewer(suitedFirmwareType.FirmwareVersion, false, false)).ToList();
                 //if there are any: suggest upgrade
                 if (compatibleFirmwareTypes.Count() > 0)
