@@ -21,35 +21,35 @@ namespace Lens_Driver_Firmware_Flash_Utility
                 {
                     // Every key is opened writable, so this needs write access to HKLM. A missing
                     // key makes OpenSubKey return null, and the next call then throws.
-                    var RegReadKey = Microsoft.Win32.Registry.LocalMachine
+                    var registryKey = Microsoft.Win32.Registry.LocalMachine
                         .OpenSubKey(@"Software", true)
                         .OpenSubKey(@"Microsoft", true)
                         .OpenSubKey(@"Windows", true)
                         .OpenSubKey(@"CurrentVersion", true)
                         .OpenSubKey(@"App Paths", true);
-                    var subKeys = RegReadKey.GetSubKeyNames();
+                    var subKeys = registryKey.GetSubKeyNames();
                     if (!subKeys.Contains("flip.exe"))
                     {
-                        RegReadKey.CreateSubKey("flip.exe");
+                        registryKey.CreateSubKey("flip.exe");
                     }
 
                     // The key returned by CreateSubKey is discarded, so the entry is reopened here
                     // with write access.
-                    RegReadKey = RegReadKey.OpenSubKey("flip.exe", true);
-                    var pathValues = RegReadKey.GetValueNames();
+                    registryKey = registryKey.OpenSubKey("flip.exe", true);
+                    var pathValues = registryKey.GetValueNames();
                     if (pathValues.Contains("Path"))
                     {
-                        var str = (RegReadKey.GetValue("Path")).ToString();
+                        var path = registryKey.GetValue("Path").ToString();
                         // A Path that is already stored is kept only while its folder still
                         // exists.
-                        if (!Directory.Exists(str))
+                        if (!Directory.Exists(path))
                         {
-                            RegReadKey.SetValue("Path", Application.StartupPath + @"\Resources\Flip");
+                            registryKey.SetValue("Path", Application.StartupPath + @"\Resources\Flip");
                         }
                     }
                     else
                     {
-                        RegReadKey.SetValue("Path", Application.StartupPath + @"\Resources\Flip");
+                        registryKey.SetValue("Path", Application.StartupPath + @"\Resources\Flip");
                     }
                 }
                 catch (Exception ex)
@@ -91,9 +91,9 @@ namespace Lens_Driver_Firmware_Flash_Utility
 
             var lensDriver = new LensDriver("Lens Driver");
             lensDriver.Message += (sender, e) => Console.WriteLine(e.MessageType + " " + e.Message);
-            lensDriver.Initalize(LensDriver.OperationModes.Current, args.Contains("--compatibility"));
+            lensDriver.Initialize(LensDriver.OperationModes.Current, args.Contains("--compatibility"));
 
-            if (lensDriver.firmwareManager.IsFirmawareVersionAndTypeSupported())
+            if (lensDriver.firmwareManager.IsFirmwareVersionAndTypeSupported())
             {
                 Console.WriteLine("Driver serial number: " + lensDriver.LensDriverSerialNumber);
                 Console.WriteLine("Firmware: " + lensDriver.firmwareManager.GetFirmwareDescription());

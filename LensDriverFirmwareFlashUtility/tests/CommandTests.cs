@@ -24,7 +24,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Tests
             _board = new StandInBoard(boardArguments);
             _driver = new LensDriver("Lens Driver");
             _driver.Message += (sender, e) => _events.Add(e);
-            _driver.Initalize(OperationModes.Current);
+            _driver.Initialize(OperationModes.Current);
             Assert.True(_driver.linkEstablished);
         }
 

@@ -103,7 +103,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Tests
                     list.SelectedIndex = 1;
                     chooser.AcceptButton.PerformClick();
                 });
-                chosen.Initalize(LensDriver.OperationModes.Current);
+                chosen.Initialize(LensDriver.OperationModes.Current);
                 chosen.LowLevelDeinitialize();
 
                 Assert.Equal(new[] { first.Link, second.Link }, listed);
@@ -111,7 +111,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Tests
 
                 var cancelled = new LensDriver("Lens Driver");
                 AnswerDialog<ComPortChooser>(chooser => chooser.CancelButton.PerformClick());
-                cancelled.Initalize(LensDriver.OperationModes.Current);
+                cancelled.Initialize(LensDriver.OperationModes.Current);
 
                 Assert.False(cancelled.linkEstablished);
                 Assert.DoesNotContain("Start - crc ok", first.Lines);
@@ -128,7 +128,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Tests
                 shown = box.GetType().Name;
                 box.Close();
             });
-            driver.Initalize(LensDriver.OperationModes.Current);
+            driver.Initialize(LensDriver.OperationModes.Current);
 
             // Mono paints the message box text itself; the box is its MessageBoxForm.
             Assert.Equal("MessageBoxForm", shown);

@@ -21,14 +21,14 @@ namespace Lens_Driver_Firmware_Flash_Utility.Tests
         [Fact]
         public void StrictModeNeedsAnExactDefinitionAndCompatibilityModeTakesTheNewestBelow()
         {
-            Assert.True(Manager(FirmwareTypeDescriptors.B, 1, 0, 0).IsFirmawareVersionAndTypeSupported());
-            Assert.False(Manager(FirmwareTypeDescriptors.B, 1, 5, 0).IsFirmawareVersionAndTypeSupported());
-            Assert.False(Manager(FirmwareTypeDescriptors.A, 1, 8, 1451).IsFirmawareVersionAndTypeSupported());
+            Assert.True(Manager(FirmwareTypeDescriptors.B, 1, 0, 0).IsFirmwareVersionAndTypeSupported());
+            Assert.False(Manager(FirmwareTypeDescriptors.B, 1, 5, 0).IsFirmwareVersionAndTypeSupported());
+            Assert.False(Manager(FirmwareTypeDescriptors.A, 1, 8, 1451).IsFirmwareVersionAndTypeSupported());
 
             var compatible = Manager(FirmwareTypeDescriptors.A, 1, 8, 9999, compatibility: true);
-            Assert.True(compatible.IsFirmawareVersionAndTypeSupported());
+            Assert.True(compatible.IsFirmwareVersionAndTypeSupported());
             Assert.Equal("1.8.9999 (133899-00-A)", compatible.GetFirmwareDescription());
-            Assert.False(Manager(FirmwareTypeDescriptors.A, 1, 6, 0, compatibility: true).IsFirmawareVersionAndTypeSupported());
+            Assert.False(Manager(FirmwareTypeDescriptors.A, 1, 6, 0, compatibility: true).IsFirmwareVersionAndTypeSupported());
         }
 
         [Fact]

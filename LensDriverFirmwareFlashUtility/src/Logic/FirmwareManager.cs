@@ -53,7 +53,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
         public string ActiveFirmwareBranch { get; set; }
         public int ActiveFirmwarePartNumber { get; set; }
 
-        private bool _compatiblityMode = false;
+        private bool _compatibilityMode = false;
 
         private HardwareErrors _hardwareErrors = new HardwareErrors(0);
 
@@ -347,19 +347,18 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 
         public void SetCompatibilityMode(bool compatibilityMode)
         {
-            _compatiblityMode = compatibilityMode;
+            _compatibilityMode = compatibilityMode;
         }
 
         public bool IsFirmwareUnsupported()
         {
-            bool test = _unsupportedFirmwareTypes.Where(iterator => iterator.TypeDescriptor == ActiveFirmwareTypeDescriptor && iterator.FirmwareVersion.IsEqual(ActiveFirmwareVersion, true, true)).Any();
-            return test;
+            return _unsupportedFirmwareTypes.Where(iterator => iterator.TypeDescriptor == ActiveFirmwareTypeDescriptor && iterator.FirmwareVersion.IsEqual(ActiveFirmwareVersion, true, true)).Any();
         }
 
-        public bool IsFirmawareVersionAndTypeSupported()
+        public bool IsFirmwareVersionAndTypeSupported()
         {
-            var test = GetBestSuitedFirmwareDefinition();
-            if (test == null)
+            var definition = GetBestSuitedFirmwareDefinition();
+            if (definition == null)
                 return false;
             return true;
         }
@@ -378,10 +377,10 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 
         public bool IsCommandSupported(CommandTypes command)
         {
-            var test = GetBestSuitedFirmwareDefinition();
-            if (test == null)
+            var definition = GetBestSuitedFirmwareDefinition();
+            if (definition == null)
                 return false;
-            return test.SupportedCommandTypes.Contains(command);
+            return definition.SupportedCommandTypes.Contains(command);
         }
 
         public void SetErrorByte(byte errorByte)
@@ -406,8 +405,8 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 
         public bool IsLensTypeCompatible()
         {
-            var test = GetBestSuitedFirmwareDefinition(true);
-            if(test == null)
+            var definition = GetBestSuitedFirmwareDefinition(true);
+            if(definition == null)
             {
                 return false;
             }
@@ -424,14 +423,14 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
         /// </summary>
         public bool IsOperationModeSupportedByFirmware(OperationModes operationMode)
         {
-            var test = GetBestSuitedFirmwareDefinition();
-            if (test == null)
+            var definition = GetBestSuitedFirmwareDefinition();
+            if (definition == null)
                 return false;
-            if (test.FirmwareVersion.IsNewer(ActiveFirmwareVersion, false, false))
+            if (definition.FirmwareVersion.IsNewer(ActiveFirmwareVersion, false, false))
             {
                 return false;
             }
-            return test.SupportedOperationModes.Contains(operationMode);
+            return definition.SupportedOperationModes.Contains(operationMode);
         }
 
         /// <summary>
@@ -440,14 +439,14 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
         /// </summary>
         public bool IsOperationModeSupportedByFirmwareAndLens(OperationModes operationMode)
         {
-            var test = GetBestSuitedFirmwareDefinition();
-            if (test == null)
+            var definition = GetBestSuitedFirmwareDefinition();
+            if (definition == null)
                 return false;
-            if (test.FirmwareVersion.IsNewer(ActiveFirmwareVersion, false, false))
+            if (definition.FirmwareVersion.IsNewer(ActiveFirmwareVersion, false, false))
             {
                 return false;
             }
-            return test.SupportedOperationModes.Contains(operationMode) && IsOperationModeSupportedByLens(operationMode);
+            return definition.SupportedOperationModes.Contains(operationMode) && IsOperationModeSupportedByLens(operationMode);
         }
 
         /// <summary>
@@ -480,14 +479,14 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
         /// </summary>
         public bool IsFeatureSupported(Features feature)
         {
-            var test = GetBestSuitedFirmwareDefinition(true);
-            if (test == null)
+            var definition = GetBestSuitedFirmwareDefinition(true);
+            if (definition == null)
                 return false;
-            if (test.FirmwareVersion.IsNewer(ActiveFirmwareVersion, false, false))
+            if (definition.FirmwareVersion.IsNewer(ActiveFirmwareVersion, false, false))
             {
                 return false;
             }
-            return test.SupportedFeatures.Contains(feature) && IsFeatureSupportedByLens(feature);
+            return definition.SupportedFeatures.Contains(feature) && IsFeatureSupportedByLens(feature);
         }
 
         /// <summary>
@@ -561,7 +560,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
             // Outside compatibility mode the chosen definition must equal the active version
             // exactly. In compatibility mode an active version newer than every definition still
             // maps to the newest one not above it.
-            if (!_compatiblityMode)
+            if (!_compatibilityMode)
             {
                 //strict mode -> version has to be equal.
                 if (!ActiveFirmwareVersion.IsEqual(returnValue.FirmwareVersion, true, true))

@@ -109,7 +109,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 		public double temperature { get; private set; }
 		public int analog { get; private set; }
 		public int signalFrequency { get; private set; }
-		public int singalLowerCurrentLevel { get; private set; }
+		public int signalLowerCurrentLevel { get; private set; }
 		public int signalUpperCurrentLevel { get; private set; }
 		public int lowerPositionLimit { get; private set; }
 		public int upperPositionLimit { get; private set; }
@@ -185,7 +185,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 		/// One detected board is used directly, several open a chooser dialog, and none shows a
 		/// message. Cancelling the chooser or finding no board skips opening the port.
 		/// </summary>
-		public void Initalize(OperationModes modeChannelA, bool compatibilityMode = false)
+		public void Initialize(OperationModes modeChannelA, bool compatibilityMode = false)
 		{
 			List<string> lensDrivers;
 			string comPortName = string.Empty;
@@ -296,20 +296,20 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
         /// An unsupported firmware is reported as expired. Unknown firmware counts as expired only
         /// in compatibility mode; otherwise it is reported as unknown.
         /// </summary>
-        private bool IsFirmwareVersionAndTypeSupported(bool compatiblityMode)
+        private bool IsFirmwareVersionAndTypeSupported(bool compatibilityMode)
         {
-			firmwareManager.SetCompatibilityMode(compatiblityMode);
+			firmwareManager.SetCompatibilityMode(compatibilityMode);
 			if (firmwareManager.IsFirmwareUnsupported())
 			{
 				if (Message != null) Message(this, new LensDriverMessageEventArgs(EventType.ExpiredFirmwareVersion, ""));
 				return false;
 				
 			}
-			else if (firmwareManager.IsFirmawareVersionAndTypeSupported())
+			else if (firmwareManager.IsFirmwareVersionAndTypeSupported())
 			{
 				return true;
 			}
-			else if (compatiblityMode && !firmwareManager.IsFirmawareVersionAndTypeSupported())
+			else if (compatibilityMode && !firmwareManager.IsFirmwareVersionAndTypeSupported())
 			{
 				if (Message != null) Message(this, new LensDriverMessageEventArgs(EventType.ExpiredFirmwareVersion, ""));
 				return false;
@@ -868,7 +868,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 				commandType = FirmwareManager.CommandTypes.SetLowerCurrentSwingLimit;
 				if (!firmwareManager.IsCommandSupported(commandType)) return;
 
-				singalLowerCurrentLevel = current;
+				signalLowerCurrentLevel = current;
 				command = AddCRC(Combine(StringToByteArray(commandType.SendCommandIdentifier), data));
 				addSerialJob(command);
 			}
