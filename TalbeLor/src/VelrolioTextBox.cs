@@ -295,8 +295,8 @@ namespace TalbeLor
             {
                 // The font family and style are fixed. Only the size changes, and the new text box
                 // height drives the control height in UpdateLayout.
-                this.textBox.Font = new Font("Microsoft Sans Serif", (float)value, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
-                this.unitTextBox.Font = new Font("Microsoft Sans Serif", (float)value, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
+                this.textBox.Font = new Font("Microsoft Sans Serif", value, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
+                this.unitTextBox.Font = new Font("Microsoft Sans Serif", value, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
                 UpdateLayout();
             }
         }

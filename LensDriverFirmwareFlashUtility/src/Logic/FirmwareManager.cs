@@ -606,7 +606,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
                 current = 4095;
             if (current < -4095)
                 current = -4095;
-            returnValue = ((double)current / 4095.0) * ((double)FirmwareMaxCurrent / 100.0);
+            returnValue = (current / 4095.0) * (FirmwareMaxCurrent / 100.0);
             return returnValue;
         }
 
@@ -617,7 +617,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
         /// </summary>
         public int ConvertCurrentToBinary(double current)
         {
-            int returnValue = (int)((409500.0 * current) / (double)FirmwareMaxCurrent);
+            int returnValue = (int)((409500.0 * current) / FirmwareMaxCurrent);
             if (returnValue > 4095)
                 returnValue = 4095;
             if (returnValue < -4095)
@@ -626,12 +626,12 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
         }
 
         /// <summary>
-        /// Sixteenths of a degree, kept to 13 bits. 25.0 gives 400; -1.0 gives -16, which wraps
-        /// through uint and is masked to 8176.
+        /// Sixteenths of a degree, kept to 13 bits. 25.0 gives 400; -1.0 gives -16, whose low 13
+        /// bits are 8176.
         /// </summary>
         public short ConvertTemperatureToBinary(double temperature)
         {
-            return ((short)(((uint)(int)(temperature * 16)) & 8191));
+            return (short)((int)(temperature * 16) & 8191);
         }
 
         /// <summary>
@@ -697,7 +697,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
         /// </summary>
         public double ConvertBinaryToFrequency(int frequencyAsBinary)
         {
-            double returnValue = ((double)frequencyAsBinary / 1000.0);
+            double returnValue = frequencyAsBinary / 1000.0;
             return returnValue;
         }
 
@@ -708,8 +708,8 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
         public double ConvertBinaryToDiopters(int diopters)
         {
             if (ActiveFirmwareTypeDescriptor == FirmwareTypeDescriptors.A)
-                return ((double)diopters / 200.0) - 5;
-            return ((double)diopters / 200.0);
+                return (diopters / 200.0) - 5;
+            return diopters / 200.0;
         }
 
         /// <summary>
