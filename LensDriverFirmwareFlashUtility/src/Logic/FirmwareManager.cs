@@ -357,10 +357,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 
         public bool IsFirmwareVersionAndTypeSupported()
         {
-            var definition = GetBestSuitedFirmwareDefinition();
-            if (definition == null)
-                return false;
-            return true;
+            return GetBestSuitedFirmwareDefinition() != null;
         }
 
         /// <summary>
@@ -399,22 +396,12 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 
         public bool IsValueAvailable(LensValues lensValue)
         {
-            var value = _lensValueStates.Where(iterator => iterator.LensValue == lensValue).First();
-            return value.Available;
+            return _lensValueStates.Where(iterator => iterator.LensValue == lensValue).First().Available;
         }
 
         public bool IsLensTypeCompatible()
         {
-            var definition = GetBestSuitedFirmwareDefinition(true);
-            if(definition == null)
-            {
-                return false;
-            }
-            else
-            {
-                return true;
-            }
-
+            return GetBestSuitedFirmwareDefinition(true) != null;
         }
 
         /// <summary>
@@ -529,8 +516,6 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
         private FirmwareDefinition GetBestSuitedFirmwareDefinition(bool checkLensType = false)
         {
             var compatibleFirmwares = new List<FirmwareDefinition>();
-            // Overwritten on every path; null is returned when nothing matches.
-            var returnValue = new FirmwareDefinition(FirmwareTypeDescriptors.X, new FirmwareVersion(1, 0, 0, 0));
 
             // With checkLensType the active lens identification must also appear in the
             // definition's identifier list, e.g. "AE" matches the A-type entries and F 1.9.
@@ -556,7 +541,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
             compatibleFirmwares.Sort();
             if (compatibleFirmwares.Count == 0)
                 return null;
-            returnValue = compatibleFirmwares.ElementAt(compatibleFirmwares.Count - 1);
+            var returnValue = compatibleFirmwares.ElementAt(compatibleFirmwares.Count - 1);
             // Outside compatibility mode the chosen definition must equal the active version
             // exactly. In compatibility mode an active version newer than every definition still
             // maps to the newest one not above it.
@@ -601,13 +586,11 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
         /// </summary>
         public double ConvertBinaryToCurrent(int current)
         {
-            var returnValue = 0d;
             if (current > 4095)
                 current = 4095;
             if (current < -4095)
                 current = -4095;
-            returnValue = (current / 4095.0) * (FirmwareMaxCurrent / 100.0);
-            return returnValue;
+            return (current / 4095.0) * (FirmwareMaxCurrent / 100.0);
         }
 
         /// <summary>
@@ -683,8 +666,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
         /// </summary>
         public int ConvertFrequencyToBinary(double frequency)
         {
-            int returnValue = 0;
-            returnValue = (int)(frequency * 1000.0);
+            int returnValue = (int)(frequency * 1000.0);
             if (returnValue <= 0)
                 returnValue = 1;
             if (returnValue > int.MaxValue)
@@ -697,8 +679,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
         /// </summary>
         public double ConvertBinaryToFrequency(int frequencyAsBinary)
         {
-            double returnValue = frequencyAsBinary / 1000.0;
-            return returnValue;
+            return frequencyAsBinary / 1000.0;
         }
 
         /// <summary>

@@ -357,7 +357,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 					if (Message != null) Message(this, new LensDriverMessageEventArgs(EventType.Initialization, ""));
 					return true;
 				}
-				catch (Exception exc)
+				catch (Exception)
 				{
 					// If the port closed despite the exception, the link flags are still cleared
 					// and listeners notified. Only a port that stays open shows an error box.
@@ -556,7 +556,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 			FirmwareManager.CommandTypes commandType;
 			// Each mode's command is its identifier plus CRC with no payload. Undefined and
 			// unknown modes return before anything is sent.
-			byte[] command = new byte[6];
+			byte[] command;
 			switch (newMode)
 			{
 				case OperationModes.Current:
@@ -637,7 +637,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 			// becomes 0x01 0x2C and -1 becomes 0xFF 0xFF.
 			byte[] data = { (byte)((newCurrent >> 8) & 0xff), (byte)((newCurrent >> 0) & 0xff) };
 
-			byte[] command = new byte[6];
+			byte[] command;
 
 			// Type A firmware 1.0 to 1.6 uses the bare "A" identifier for setting the current, not
 			// the identifier from the command table.
@@ -693,8 +693,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 			// The 16-bit position is followed by two zero bytes to fill a four-byte payload.
 			byte[] data = { (byte)((newLensPosition >> 8) & 0xff), (byte)((newLensPosition >> 0) & 0xff), 0, 0 };
 
-			byte[] command = new byte[6];
-			command = AddCRC(Combine(StringToByteArray(commandType.SendCommandIdentifier), data));
+			byte[] command = AddCRC(Combine(StringToByteArray(commandType.SendCommandIdentifier), data));
 
 			Send(command);
 			desiredPosition = newLensPosition;
@@ -729,8 +728,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 
 			DisableReceivedEventHandler();
 			FlushInBuffer();
-			byte[] command = new byte[4];
-			command = AddCRC(StringToByteArray(commandType.SendCommandIdentifier));
+			byte[] command = AddCRC(StringToByteArray(commandType.SendCommandIdentifier));
 			Send(command);
 			WaitForAnswer(commandType);
 			EnableReceivedEventHandler();
@@ -798,7 +796,6 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 			if (!firmwareManager.IsCommandSupported(commandType)) return;
 
 			DisableReceivedEventHandler();
-			byte[] command = new byte[10];
 
 			short conversionResultLower = firmwareManager.ConvertTemperatureToBinary(lowerOperatingTemperature);
 			short conversionResultUpper = firmwareManager.ConvertTemperatureToBinary(upperOperatingTemperature);
@@ -812,7 +809,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 				(byte)((conversionResultLower >> 8) & 0xff),
 				(byte)((conversionResultLower >> 0) & 0xff)
 			};
-			command = AddCRC(Combine(StringToByteArray(commandType.SendCommandIdentifier), data));
+			byte[] command = AddCRC(Combine(StringToByteArray(commandType.SendCommandIdentifier), data));
 			Send(command);
 			WaitForAnswer(commandType);
 			EnableReceivedEventHandler();
@@ -828,11 +825,10 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 			// The frequency is sent as a 32-bit big-endian value. For example, 1000 becomes 00 00
 			// 03 E8.
 			byte[] data = { (byte)(frequency >> 24 & 0xff), (byte)(frequency >> 16 & 0xff), (byte)(frequency >> 8 & 0xff), (byte)(frequency & 0xff) };
-			byte[] command = new byte[10];
 			// signalFrequency is updated before the command is built, so it reflects the request
 			// even if nothing is actually sent later.
 			signalFrequency = frequency;
-			command = AddCRC(Combine(StringToByteArray(commandType.SendCommandIdentifier), data));
+			byte[] command = AddCRC(Combine(StringToByteArray(commandType.SendCommandIdentifier), data));
 			addSerialJob(command);
 
 			if (triggerEvent)
@@ -852,7 +848,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 			// Signal levels use the same zero-exempt clamping as SendSetCurrentCommand, padded to
 			// four bytes.
 			byte[] data = { (byte)((current >> 8) & 0xff), (byte)((current >> 0) & 0xff), 0, 0 };
-			byte[] command = new byte[10];
+			byte[] command;
 
 			if (type == LimitType.Upper)
 			{
@@ -887,8 +883,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 
 			DisableReceivedEventHandler();
 			FlushInBuffer();
-			byte[] command = new byte[4];
-			command = AddCRC(StringToByteArray(commandType.SendCommandIdentifier));
+			byte[] command = AddCRC(StringToByteArray(commandType.SendCommandIdentifier));
 			Send(command);
 			WaitForAnswer(commandType);
 			EnableReceivedEventHandler();
@@ -903,8 +898,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 
 			DisableReceivedEventHandler();
 			FlushInBuffer();
-			byte[] command = new byte[4];
-			command = AddCRC(StringToByteArray(commandType.SendCommandIdentifier));
+			byte[] command = AddCRC(StringToByteArray(commandType.SendCommandIdentifier));
 			Send(command);
 			WaitForAnswer(commandType);
 			EnableReceivedEventHandler();
@@ -1099,22 +1093,19 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 		{
 			if (!_comport.IsOpen) return;
 
-			string stringResult = string.Empty;
 			long timeStamp = DateTime.Now.Ticks;
 			List<byte> arduinoReceive = new List<byte>();
 			int timeout = 50;
 			bool isTooLong = false;
 			bool isTimeout = false;
-			List<List<byte>> commandArray = new List<List<byte>>();
 
 			_comSpeedStopwatch.Reset();
 			_comSpeedStopwatch.Start();
 
 			while (true)
 			{
-				// DateTime ticks are 100 ns, so 10000 ticks is 1 ms and the reply window is 50 ms
-				// after the command was sent.
-				if ((DateTime.Now.Ticks - timeStamp) > 10000 * timeout)
+				// The reply window ends timeout (50) ms after the command was sent.
+				if ((DateTime.Now.Ticks - timeStamp) > TimeSpan.TicksPerMillisecond * timeout)
 				{
 					isTimeout = true;
 					break;
@@ -1285,8 +1276,7 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 			else if (receivedBytes.Count >= FirmwareManager.CommandTypes.GetFirmwareType.ResponseLength &&
 					 result.Substring(0, 1) == "H")
 			{
-				byte typeBytes = receivedBytes[1];
-				firmwareManager.ActiveFirmwareTypeDescriptor = firmwareManager.ParseFirmwareType(typeBytes);
+				firmwareManager.ActiveFirmwareTypeDescriptor = firmwareManager.ParseFirmwareType(receivedBytes[1]);
 				
 				receivedBytes.RemoveRange(0, FirmwareManager.CommandTypes.GetFirmwareType.ResponseLength);
 				debugMessage("Firmware type received", -1);
@@ -1489,15 +1479,9 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 				SetErrorByte(receivedBytes[2]);
 				int binaryTemperature = receivedBytes[3] << 8 | receivedBytes[4];
 				temperature = firmwareManager.ConvertBinaryToTemperature(binaryTemperature); 
-				bool error = false;
 				// A raw reading of 4095 marks the temperature as unavailable. The converted value
 				// is still stored.
 				if (binaryTemperature == 4095)
-				{
-					
-					error = true;
-				}
-				if (error)
 				{
 					firmwareManager.SetLensValueAvailableState(FirmwareManager.LensValues.Temperature, false);
 				}
@@ -1567,13 +1551,12 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 			// cannot consume the reply WaitForAnswer is waiting for.
 			if (_dontRunHandler) return;
 			System.Collections.ArrayList newReceivedByteList = new System.Collections.ArrayList();
-			List<byte[]> commandArray = new List<byte[]>();
 
 			while (_comport.BytesToRead > 0)
 			{
 				byte[] responseSegment = new byte[_comport.BytesToRead];
 				// Bytes are read one at a time so that each CR LF boundary can be spotted.
-				int numBytesRead = _comport.Read(responseSegment, 0, 1);
+				_comport.Read(responseSegment, 0, 1);
 				newReceivedByteList.Add(responseSegment[0]);
 
 				if (newReceivedByteList.Count >= 3)
@@ -1584,7 +1567,6 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 						try
 						{
 							newReceivedCommand = (byte[])newReceivedByteList.ToArray(typeof(byte));
-							commandArray.Add(newReceivedCommand);
 						}
 						catch (Exception exc)
 						{
@@ -1608,10 +1590,9 @@ namespace Lens_Driver_Firmware_Flash_Utility.Logic
 
 		private byte[] AddCRC(byte[] command)
 		{
-			ushort crcValue = 0;
 			byte[] modifiedCommand = new byte[command.Length + 2];
 
-			crcValue = CRC16IBMCalculator.ComputeChecksum(command);
+			ushort crcValue = CRC16IBMCalculator.ComputeChecksum(command);
 
 			Array.Copy(command, 0, modifiedCommand, 0, command.Length);
 			// The CRC is appended low byte first, then high byte. For example, a checksum of
